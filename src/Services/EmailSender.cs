@@ -60,6 +60,7 @@ namespace BrideFen.Services
         options.ReplyTo = EmailSenderConfig.ReplyTo;
         options.AllowedDomains = EmailSenderConfig.AllowedDomains;
         options.WwwRootPath = EmailSenderConfig.WwwRootPath;
+        options.From = EmailSenderConfig.From;
       }
 
       //Safety target addresses
@@ -234,7 +235,7 @@ namespace BrideFen.Services
           {
             try
             {
-              var toReplace = match.Groups[1].Value.Replace(currentDomain, "");
+              var toReplace = string.IsNullOrEmpty(currentDomain) ? match.Groups[1].Value : match.Groups[1].Value.Replace(currentDomain, "");
               var contentId = MimeUtils.GenerateMessageId(String.IsNullOrWhiteSpace(currentDomain) ? "inline" : currentDomain);
 
               var wwwPath = $"{options.WwwRootPath}\\{toReplace.Replace("/", "\\")}";
@@ -244,6 +245,7 @@ namespace BrideFen.Services
               {
                 wwwPath = wwwPath.Replace(@"\\", @"\");
               }
+              wwwPath = wwwPath.Replace('\\', Path.DirectorySeparatorChar);
 
               var rootPath = Path.GetFullPath(string.IsNullOrEmpty(options.WwwRootPath) ? Path.DirectorySeparatorChar.ToString() : options.WwwRootPath);
               if (!Path.EndsInDirectorySeparator(rootPath))

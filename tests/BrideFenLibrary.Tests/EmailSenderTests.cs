@@ -1,5 +1,6 @@
 using BrideFen.Data.Configuration;
 using BrideFen.Extensions;
+using BrideFen.Helpers;
 using BrideFen.Models;
 using BrideFen.Options;
 using BrideFen.Services;
@@ -157,5 +158,40 @@ public class EmailSenderTests : IDisposable
         Assert.True(await sender.SendEmail(pending.GetEmailMessage(), pending));
         Assert.Equal(1, server.ReceivedEmailCount);
         Assert.Empty(dbContext.Set<PendingEmail>());
+    }
+
+    [Fact]
+    public async Task SendEmail_EmbedsImagesUnderWwwRootAndResources()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(root, "www", "img"));
+        File.WriteAllText(Path.Combine(root, "www", "img", "logo.png"), "logo");
+        File.WriteAllText(Path.Combine(root, "secret.png"), "secret");
+        var (sender, _) = Join(o => o.WwwRootPath = Path.Combine(root, "www"));
+        var email = Email("to@other.example");
+        email.Message = "<html><body><img src=\"/img/logo.png\"><img src='/../secret.png'></body></html>";
+        email.EmbeddedResources.Add(new() { Cid = "banner", FilePath = Path.Combine(root, "secret.png") });
+
+        Assert.True(await sender.SendEmail(email));
+
+        var received = Received();
+        var inline = received.BodyParts.Where(p => p.ContentId is not null).ToList();
+        Assert.Equal(2, inline.Count);
+        Assert.Contains(inline, p => p.ContentId == "banner");
+        Assert.Contains($"src=\"cid:{inline.Single(p => p.ContentId != "banner").ContentId}\"", received.HtmlBody);
+        Assert.Contains("src='/../secret.png'", received.HtmlBody);
+    }
+
+    [Fact]
+    public async Task SendEmail_LoadFromConfig_UsesEmailSenderConfig()
+    {
+        EmailSenderConfig.Host = "localhost";
+        EmailSenderConfig.Port = _server.Configuration.Port;
+        EmailSenderConfig.From = "config@company.example";
+        var (sender, _) = Join(o => { o.LoadFromConfig = true; o.Host = "nowhere.invalid"; o.Port = 1; });
+
+        Assert.True(await sender.SendEmail(Email("to@other.example")));
+
+        Assert.Equal("config@company.example", Received().From.Mailboxes.Single().Address);
     }
 }
