@@ -56,8 +56,8 @@ public class EmailSenderTests : IDisposable
     private static EmailMessage Email(params string[] to) =>
         new() { To = to.ToList(), Subject = "Hello", Message = "<html><body><p>Hi <b>there</b></p></body></html>" };
 
-    private MimeMessage Received(int index = 0) =>
-        MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(_server.ReceivedEmail[index].Data)));
+    private MimeMessage Received() =>
+        MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(_server.ReceivedEmail[0].Data)));
 
     [Fact]
     public void AddEmailSender_WithoutLogger_Throws()
