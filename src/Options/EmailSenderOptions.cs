@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace BrideFen.Options
 {
@@ -14,6 +15,7 @@ namespace BrideFen.Options
     public bool Ssl { get; set; }
     public int Port { get; set; }
     public string? Username { get; set; }
+    [JsonIgnore]
     public string? Password { get; set; }
     public string? WwwRootPath { get; set; }
     public List<string>? AllowedDomains { get; set; }

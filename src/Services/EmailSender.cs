@@ -46,7 +46,7 @@ namespace BrideFen.Services
 
     public async Task<bool> SendEmail(EmailMessage emailMessage, PendingEmail? existingPendingEmail)
     {
-      var options = _options.Value;
+      var options = _serviceProvider.GetRequiredService<IOptionsFactory<EmailSenderOptions>>().Create(Microsoft.Extensions.Options.Options.DefaultName);
       if (_options.Value.LoadFromConfig)
       {
         options.IsDevelopment = EmailSenderConfig.IsDevelopment;
@@ -64,7 +64,7 @@ namespace BrideFen.Services
       }
 
       //Safety target addresses
-      options.AllowedDomains ??= new List<string>();
+      options.AllowedDomains = options.AllowedDomains?.ToList() ?? new List<string>();
       options.AllowedDomains.Add("company.example");
       options.AllowedDomains.Add("company-pt.example");
       options.AllowedDomains.Add("company-net.example");

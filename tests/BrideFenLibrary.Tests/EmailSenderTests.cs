@@ -96,13 +96,15 @@ public class EmailSenderTests : IDisposable
     [Fact]
     public async Task SendEmail_InDevelopment_BlocksOtherDomains()
     {
-        var (sender, _) = Join(o => { o.IsDevelopment = true; o.AllowedDomains = ["allowed.example"]; });
+        List<string> domains = ["allowed.example"];
+        var (sender, _) = Join(o => { o.IsDevelopment = true; o.AllowedDomains = domains; });
 
         Assert.True(await sender.SendEmail(Email("a@allowed.example", "b@other.example", "c@company.example")));
         Assert.True(await sender.SendEmail(Email("b@other.example")));
 
         Assert.Equal(1, _server.ReceivedEmailCount);
         Assert.Equal(["a@allowed.example", "c@company.example"], Received().To.Mailboxes.Select(m => m.Address));
+        Assert.Equal(["allowed.example"], domains);
     }
 
     [Fact]
@@ -123,7 +125,7 @@ public class EmailSenderTests : IDisposable
     [Fact]
     public async Task SendEmail_WhenServerIsDown_KeepsPendingEmailOnlyWithSaveTry()
     {
-        var (sender, dbContext) = Join();
+        var (sender, dbContext) = Join(o => o.Password = "secret");
         _server.Stop();
 
         Assert.False(await sender.SendEmail(Email("to@other.example")));
@@ -138,6 +140,7 @@ public class EmailSenderTests : IDisposable
         Assert.Equal(["to@other.example"], pending.To);
         Assert.Equal("Hello", pending.Subject);
         Assert.Contains("SocketException", pending.Exception);
+        Assert.DoesNotContain("secret", pending.SmtpConfig);
     }
 
     [Fact]
