@@ -335,10 +335,10 @@ namespace BrideFen.Services
         try
         {
           //Handle error 
-          var statsCollector = _httpContextAccessor?.HttpContext?.RequestServices.GetRequiredService<ErrorService>();
-          if (statsCollector is not null)
+          var errorService = _httpContextAccessor?.HttpContext?.RequestServices.GetRequiredService<ErrorService>();
+          if (errorService is not null)
           {
-            await statsCollector.RegisterError(ex);
+            await errorService.RegisterError(ex);
           }
         }
         catch
