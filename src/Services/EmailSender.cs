@@ -52,7 +52,7 @@ namespace BrideFen.Services
         options.IsDevelopment = EmailSenderConfig.IsDevelopment;
         options.SenderName = EmailSenderConfig.SenderName;
         options.Host = EmailSenderConfig.Host;
-        options.SslOnConnect = EmailSenderConfig.SslOnConnect!;
+        options.SslOnConnect = EmailSenderConfig.SslOnConnect;
         options.Ssl = EmailSenderConfig.Ssl;
         options.Port = EmailSenderConfig.Port;
         options.Username = EmailSenderConfig.Username;
@@ -224,8 +224,7 @@ namespace BrideFen.Services
           if (_httpContextAccessor.HttpContext is not null)
           {
             var host = _httpContextAccessor.HttpContext.Request.Host;
-            var currentDomainTemp = host.ToString()?.Replace(":", "");
-            currentDomain = currentDomainTemp;
+            currentDomain = host.ToString()?.Replace(":", "");
           }
 
           var matches = Regex.Matches(emailMessage.Message, @"\<img[^>\/]*?src=[\""](.*?)[\""]", RegexOptions.Multiline, TimeSpan.FromMilliseconds(250)).ToList();
